@@ -56,6 +56,11 @@ namespace BetterOrganisationBetrValheimCompat
         /// </summary>
         private static int _movedThisCall;
         private static int _drawersThisCall;
+        /// <summary>
+        /// The chest mod's own msg_stash_none text, read in Bind before Loc.T is patched, so the
+        /// message hook knows it when the text reaches the HUD without passing the lookup hook.
+        /// </summary>
+        private static string _stashNoneText;
 
         /// <summary>
         /// Finds the chest mod's assembly by name and the drawer API type by assembly-qualified
@@ -80,6 +85,7 @@ namespace BetterOrganisationBetrValheimCompat
             _isFavorite = itemFavorites.GetMethods(Any).FirstOrDefault(m =>
                 m.Name == "IsFavorite" && m.ReturnType == typeof(bool) && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(ItemDrop.ItemData));
             LocTMethod = loc?.GetMethod("T", Any, null, new[] { typeof(string) }, null);
+            _stashNoneText = Translate("msg_stash_none");
             _summaryField = modConfig?.GetField("Summary", Any);
             _summaryProperty = modConfig?.GetProperty("Summary", Any);
 
@@ -271,12 +277,28 @@ namespace BetterOrganisationBetrValheimCompat
         {
             if (_movedThisCall > 0 && string.Equals(key, "msg_stash_none", StringComparison.Ordinal))
             {
-                __result = _drawersThisCall == 1
-                    ? string.Format("Stashed {0} items into 1 drawer", _movedThisCall)
-                    : string.Format("Stashed {0} items into {1} drawers", _movedThisCall, _drawersThisCall);
+                __result = DrawerCountText();
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Harmony prefix on MessageHud.ShowMessage: while drawer items have been moved in the
+        /// current call, a message equal to the chest mod's msg_stash_none text becomes the same
+        /// drawer count that LocTPrefix gives. Every other message passes unchanged.
+        /// </summary>
+        internal static void MessageHudShowMessagePrefix(ref string text)
+        {
+            if (_movedThisCall > 0 && _stashNoneText != null && string.Equals(text, _stashNoneText, StringComparison.Ordinal))
+                text = DrawerCountText();
+        }
+
+        private static string DrawerCountText()
+        {
+            return _drawersThisCall == 1
+                ? string.Format("Stashed {0} items into 1 drawer", _movedThisCall)
+                : string.Format("Stashed {0} items into {1} drawers", _movedThisCall, _drawersThisCall);
         }
 
         /// <summary>

@@ -193,22 +193,14 @@ internal static class BetrValheimLoadingScreenConfigRedirect
 /// Stash All compatibility bridge that fills matching BetrValheim drawers
 /// before Better Organisation chests, plus the loading-screen image redirect.
 /// </summary>
-[BepInPlugin(ModGuid, ModName, ModVersion)]
-[BepInDependency("com.chestcategories.valheim",
-    BepInDependency.DependencyFlags.HardDependency)]
-public sealed class Plugin : BaseUnityPlugin
+public sealed partial class Plugin : BaseUnityPlugin
 {
-    public const string ModGuid = "com.jalvatec.betterorganisation.betrvalheimcompat";
-    public const string ModName = "Better Organisation - BetrValheim Drawers Compat";
-    public const string ModVersion = "1.0.5";
-
-    internal static ManualLogSource Log;
-    private Harmony _harmony;
     private bool _loadingScreenPatchInstalled;
     private float _nextLoadingScreenRetry;
 
     private void Awake()
     {
+        // Set before Bind runs, because Compat logs through this static source while binding.
         Log = Logger;
         try
         {
@@ -219,44 +211,6 @@ public sealed class Plugin : BaseUnityPlugin
         catch (Exception e)
         {
             Logger.LogWarning("Loading-screen override could not initialise yet: " + e);
-        }
-    }
-
-    private void Start()
-    {
-        try
-        {
-            // The bridge is enabled only if Compat.Bind succeeds. Otherwise nothing is patched and
-            // Better Organisation keeps its normal behaviour.
-            if (!Compat.Bind())
-            {
-                Logger.LogWarning("Compatibility bridge not enabled; Better Organisation is untouched.");
-                return;
-            }
-
-            // Awake may have thrown before the Harmony instance was created.
-            _harmony ??= new Harmony(ModGuid);
-            _harmony.Patch(
-                Compat.StashAllMethod,
-                prefix: new HarmonyMethod(typeof(Compat), nameof(Compat.StashAllPrefix)),
-                postfix: new HarmonyMethod(typeof(Compat), nameof(Compat.StashAllPostfix)));
-
-            // Every ShowMessage overload that takes a string parameter gets the same prefix.
-            foreach (var m in typeof(MessageHud)
-                .GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-                .Where(m => m.Name == "ShowMessage" &&
-                            m.GetParameters().Any(p => p.ParameterType == typeof(string))))
-            {
-                _harmony.Patch(m, prefix: new HarmonyMethod(
-                    typeof(Compat), nameof(Compat.MessageHudShowMessagePrefix)));
-            }
-
-            Logger.LogInfo(ModName + " " + ModVersion +
-                " active: matching BetrValheim drawers first, then Better Organisation chests.");
-        }
-        catch (Exception e)
-        {
-            Logger.LogError("Failed to initialise compatibility bridge: " + e);
         }
     }
 
@@ -279,6 +233,4 @@ public sealed class Plugin : BaseUnityPlugin
             Logger.LogWarning("Loading-screen override retry failed: " + e);
         }
     }
-
-    private void OnDestroy() => _harmony?.UnpatchSelf();
 }

@@ -2,10 +2,12 @@
  * Registers the add-on with the plugin loader. It requires the chest-sorting mod as a hard
  * dependency and the drawer API as a soft one. At startup it resolves everything by reflection
  * through Compat.Bind, and only then hooks the chest stash routine with a prefix, postfix and
- * finalizer, plus an optional hook on the text lookup. If binding fails nothing is patched, so the
- * stash routine keeps its own behaviour.
+ * finalizer, plus an optional hook on the text lookup and one on the HUD's messages. If binding
+ * fails nothing is patched, so the stash routine keeps its own behaviour.
  */
 using System;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
@@ -16,7 +18,7 @@ namespace BetterOrganisationBetrValheimCompat
     [BepInDependency("com.chestcategories.valheim", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.jalvatec.solbero.betrvalheimdrawerbridge", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("kg.ItemDrawers", BepInDependency.DependencyFlags.SoftDependency)]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed partial class Plugin : BaseUnityPlugin
     {
         public const string ModGuid = "com.jalvatec.betterorganisation.betrvalheimcompat";
         public const string ModName = "Better Organisation - ItemDrawers Compat";
@@ -24,10 +26,8 @@ namespace BetterOrganisationBetrValheimCompat
         internal static BepInEx.Logging.ManualLogSource Log;
         private Harmony _harmony;
 
-        private void Awake()
+        private void Start()
         {
-            // Set before Bind runs, because Compat logs through this static source while binding.
-            Log = Logger;
             try
             {
                 if (!Compat.Bind())
@@ -35,7 +35,7 @@ namespace BetterOrganisationBetrValheimCompat
                     Logger.LogError("Better Organisation - ItemDrawers Compat could not bind Better Organisation + API.ItemDrawers_API; StashAll is left untouched.");
                     return;
                 }
-                _harmony = new Harmony(ModGuid);
+                _harmony ??= new Harmony(ModGuid);
                 // The postfix and finalizer both clear the per-call counters, so state set in the
                 // prefix does not carry into the next stash, even when the original routine
                 // throws.
@@ -48,6 +48,15 @@ namespace BetterOrganisationBetrValheimCompat
                 {
                     _harmony.Patch(Compat.LocTMethod, prefix: new HarmonyMethod(typeof(Compat), nameof(Compat.LocTPrefix)));
                 }
+                // Every ShowMessage overload that takes a string parameter gets the same prefix.
+                foreach (var m in typeof(MessageHud)
+                    .GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Where(m => m.Name == "ShowMessage" &&
+                                m.GetParameters().Any(p => p.ParameterType == typeof(string))))
+                {
+                    _harmony.Patch(m, prefix: new HarmonyMethod(
+                        typeof(Compat), nameof(Compat.MessageHudShowMessagePrefix)));
+                }
                 Logger.LogInfo("Better Organisation - ItemDrawers Compat 0.8.6.2-itemdrawers-api-summary active: matching ItemDrawers API drawers first, then Better Organisation chests.");
             }
             catch (Exception e)
@@ -58,7 +67,7 @@ namespace BetterOrganisationBetrValheimCompat
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
         }
 
         /// <summary>
