@@ -190,8 +190,8 @@ internal static class BetrValheimLoadingScreenConfigRedirect
 }
 
 /// <summary>
-/// Stash All compatibility bridge that fills matching BetrValheim drawers
-/// before Better Organisation chests, plus the loading-screen image redirect.
+/// The plug-in's loading-screen part: Awake sets the shared log and installs
+/// the image redirect, and Update retries it until it succeeds.
 /// </summary>
 public sealed partial class Plugin : BaseUnityPlugin
 {
