@@ -223,8 +223,8 @@ namespace BetterOrganisationBetrValheimCompat
             }
             // True when every remaining stashable item is empty, a favourite or failed its
             // favourite check, meaning the drawers took everything else the list held.
-            bool ownersComplete = !remainingItems.Any(i => i != null && i.m_stack > 0 && !FavoriteOrUnsafe(i));
-            if (ownersComplete)
+            bool drawersTookAll = !remainingItems.Any(i => i != null && i.m_stack > 0 && !FavoriteOrUnsafe(i));
+            if (drawersTookAll)
             {
                 string destination = DrawerDestinationSummary();
                 ShowSuccessfulDrawerSummary(_movedThisCall, destination);
