@@ -376,7 +376,7 @@ namespace BetterOrganisationBetrValheimCompat
             {
                 IEnumerable enumerable = _getStashableItems.Invoke(null, new object[] { player }) as IEnumerable;
                 if (enumerable == null) return null;
-                return enumerable.Cast<object>().OfType<ItemDrop.ItemData>().ToList();
+                return enumerable.OfType<ItemDrop.ItemData>().ToList();
             }
             catch (Exception e)
             {

@@ -77,7 +77,7 @@ namespace BetterOrganisationBetrValheimCompat
         /// </summary>
         internal static Exception Root(Exception e)
         {
-            while (e is System.Reflection.TargetInvocationException tie && tie.InnerException != null) e = tie.InnerException;
+            while (e is TargetInvocationException tie && tie.InnerException != null) e = tie.InnerException;
             return e;
         }
     }
