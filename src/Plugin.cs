@@ -32,7 +32,7 @@ namespace BetterOrganisationBetrValheimCompat
             {
                 if (!Compat.Bind())
                 {
-                    Logger.LogError("Better Organisation - ItemDrawers Compat could not bind Better Organisation + API.ItemDrawers_API; StashAll is left untouched.");
+                    Logger.LogError(ModName + " could not bind Better Organisation + API.ItemDrawers_API; StashAll is left untouched.");
                     return;
                 }
                 _harmony ??= new Harmony(ModGuid);
@@ -57,11 +57,11 @@ namespace BetterOrganisationBetrValheimCompat
                     _harmony.Patch(m, prefix: new HarmonyMethod(
                         typeof(Compat), nameof(Compat.MessageHudShowMessagePrefix)));
                 }
-                Logger.LogInfo("Better Organisation - ItemDrawers Compat 0.8.6.2-itemdrawers-api-summary active: matching ItemDrawers API drawers first, then Better Organisation chests.");
+                Logger.LogInfo(ModName + " " + ModVersion + " active: matching ItemDrawers API drawers first, then Better Organisation chests.");
             }
             catch (Exception e)
             {
-                Logger.LogError("Better Organisation - ItemDrawers Compat initialisation failed: " + Root(e));
+                Logger.LogError(ModName + " initialisation failed: " + Root(e));
             }
         }
 
